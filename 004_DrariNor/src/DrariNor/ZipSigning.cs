@@ -320,7 +320,9 @@ namespace DrariNor
 
             try
             {
-                var cert = new X509Certificate2(signatureBytes);
+                var cms = new SignedCms();
+                cms.Decode(signatureBytes);
+                var cert = cms.SignerInfos[0].Certificate;
                 return cert;
             }
             catch
@@ -416,6 +418,7 @@ namespace DrariNor
                 switch (attrib.Oid.FriendlyName)
                 {
                     case "Message Digest":
+                    case "1.2.840.113549.1.9.4":
                         messageDigest = ((Pkcs9MessageDigest)attrib.Values[0]).MessageDigest;
                         break;
                 }
@@ -554,7 +557,7 @@ namespace DrariNor
                 X509Certificate2 certCheck;
                 try
                 {
-                    certCheck = new X509Certificate2(cerBytes);
+                    certCheck = CertificateFromSignatureBytes(cerBytes);
                 }
                 catch
                 {
