@@ -1,7 +1,10 @@
 // Test certificates made in code: a root (with its CRL, so that Mono's online revocation check
 // passes) and a signing certificate under it, saved as a legacy-encrypted PFX that Mono reads.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using DrariNor;
+using Ionic.Zip;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -56,6 +59,24 @@ public class TestCerts
         var trust = Directory.CreateDirectory(Path.Combine(configHome, ".mono", "certs", "Trust")).FullName;
         File.WriteAllBytes(Path.Combine(trust, "testroot.cer"), root.GetEncoded());
         File.WriteAllBytes(Path.Combine(trust, "testroot.crl"), crl.GetEncoded());
+    }
+
+    // A package in a new folder holding the given entries (name, then text), signed by this
+    // root's signing certificate unless certs is null.
+    public static string Package(TestCerts certs, string timeStampURL, params string[] entries)
+    {
+        var folder = NewFolder();
+        var package = Path.Combine(folder, "package.zip");
+        using (var zip = new ZipFile())
+        {
+            for (int i = 0; i < entries.Length; i += 2)
+                zip.AddEntry(entries[i], entries[i + 1]);
+            zip.Save(package);
+        }
+        ZipSigning.AddPropertiesFileToZip(package, new Dictionary<string, string> { { "Title", "Test package" } });
+        if (certs != null && !ZipSigning.SignPRIDAVO(package, certs.SigningPfx(folder), Password, timeStampURL: timeStampURL))
+            throw new InvalidOperationException("Signing failed");
+        return package;
     }
 
     public static string NewFolder()

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using DrariNor;
-using Ionic.Zip;
 using Xunit;
 
 public class SigningTests
@@ -19,19 +18,9 @@ public class SigningTests
         Trusted.Trust(home);
     }
 
-    internal static string Package(TestCerts certs, string timeStampURL = null)
+    static string Package(TestCerts certs, string timeStampURL = null)
     {
-        var folder = TestCerts.NewFolder();
-        var package = Path.Combine(folder, "package.zip");
-        using (var zip = new ZipFile())
-        {
-            zip.AddEntry("plugin.txt", "plug-in");
-            zip.AddEntry("data/values.txt", "1 2 3");
-            zip.Save(package);
-        }
-        ZipSigning.AddPropertiesFileToZip(package, new Dictionary<string, string> { { "Title", "Test package" } });
-        Assert.True(ZipSigning.SignPRIDAVO(package, certs.SigningPfx(folder), TestCerts.Password, timeStampURL: timeStampURL));
-        return package;
+        return TestCerts.Package(certs, timeStampURL, "plugin.txt", "plug-in", "data/values.txt", "1 2 3");
     }
 
     [Fact]
@@ -89,13 +78,7 @@ public class SigningTests
     [Fact]
     public void FailuresAreReported()
     {
-        var unsigned = Path.Combine(TestCerts.NewFolder(), "unsigned.zip");
-        using (var zip = new ZipFile())
-        {
-            zip.AddEntry("plugin.txt", "plug-in");
-            zip.Save(unsigned);
-        }
-        var info = new DrariNorInfo(unsigned);
+        var info = new DrariNorInfo(Package(null));
         Assert.False(info.VerifyEntireFile());
         Assert.False(info.HasSignature);
         Assert.Equal("Certificate not found in PRIDAVO", info.EntireFileStatus);

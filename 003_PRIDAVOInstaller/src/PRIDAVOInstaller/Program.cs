@@ -186,7 +186,7 @@ namespace PRIDAVOInstaller
                     strTitle = pridavoProperties["Title"];
 
                 byte[] signature = null;
-                ZipSigning.VerifyArchiveSignature(strPathName, ref signature);
+                ZipSigning.VerifyArchiveSignature(strPathName, out signature);
                 ZipSigning.CertificateFromSignatureBytes(signature);
 
                 UACPopup uacPopup = new UACPopup(strTitle, strPathName, strDescription, check.Certificate, entireFileValid);
@@ -208,7 +208,7 @@ namespace PRIDAVOInstaller
                 else if (bRequireSignature)
                 {
                     X509Certificate2 crt = null;
-                    ZipSigning.VerifyArchiveCert(strPathName, ref crt);
+                    ZipSigning.VerifyArchiveCert(strPathName, out crt);
                     if (crt == null)
                         return 3;
                 }

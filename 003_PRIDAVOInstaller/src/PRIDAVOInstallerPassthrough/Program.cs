@@ -71,6 +71,8 @@ namespace PRIDAVOInstallerPassthrough
                     argString += args[i];
                 }
             }
+            // Mono takes the started program's base folder from this path, where '\' is no separator
+            exePath = exePath.Replace('\\', Path.DirectorySeparatorChar);
             try
             {
                 var exe = Process.Start(exePath, argString);
