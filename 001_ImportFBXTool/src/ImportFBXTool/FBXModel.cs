@@ -126,10 +126,10 @@ namespace ImportFBXTool
         [LocalizedDescription("AltitudeDescription")]
         public double Altitude { get; set; }
 
+        private AltitudeUnits _altitudeUnits;
         [LocalizedCategory("Position")]
         [LocalizedDisplayName("AltitudeUnits")]
         [LocalizedDescription("AltitudeUnitsDescription")]
-        private AltitudeUnits _altitudeUnits;
         public AltitudeUnits AltitudeUnits
         {
             get { return _altitudeUnits; }

@@ -10,8 +10,8 @@ using System.Windows.Forms;
 using _3DML.Api;
 using DevComponents.DotNetBar;
 using ImportFBXTool.Properties;
-using UIBase;
-using UIBase.Controller;
+using _3DML.UI.Base;
+using _3DML.UI.Base.Controller;
 
 namespace ImportFBXTool
 {
@@ -25,7 +25,7 @@ namespace ImportFBXTool
         private int errorCount = 0;
         private string tempLocalFile = "";
         private System.Windows.Forms.Timer timer;
-        private log4net.ILog logger = UIBase.Logger.CreateLoggerForCurrentClass();
+        private log4net.ILog logger = _3DML.UI.Base.Logger.CreateLoggerForCurrentClass();
         private SLPipeLoggerWrapper _log = null;
         private bool bCanConvertToO3DML = false;
         private MeshLayerTool.RunMLExportExe runMLExportExe = null;
@@ -68,7 +68,9 @@ namespace ImportFBXTool
                 var wnd = Application.OpenForms[0];
                 pf.StartPosition = FormStartPosition.Manual;
                 pf.Location = new Point(wnd.Location.X + wnd.Width / 2 - pf.Width / 2, wnd.Location.Y + wnd.Height / 2 - pf.Height / 2);
-                pf.ShowDialog();
+                // Mono's ShowDialog disables the forms of every thread, the window's too: run the
+                // splash in this thread's own message loop instead.
+                Application.Run(pf);
             });
             t.Start();
         }
@@ -79,12 +81,13 @@ namespace ImportFBXTool
 
             if (pf == null) Thread.Sleep(500);
 
-            if (pf != null)
-                pf.BeginInvoke(new Action(() =>
+            var splash = pf;
+            pf = null;
+            if (splash != null)
+                splash.BeginInvoke(new Action(() =>
                 {
-                    pf.showParsingBIM = false;
-                    pf.Dispose();
-                    pf = null;
+                    splash.showParsingBIM = false;
+                    splash.Dispose();
                 }));
         }
 
@@ -234,7 +237,7 @@ namespace ImportFBXTool
 
             currentCreator.AddBIMDataSource(model.Title, model.InputPath, wkt, x[0], 
                 y[0], model.Altitude, model.Scale, null,
-                                            (model.AltitudeUnits == UnitNameTypeCode.Meter
+                                            (model.AltitudeUnits == AltitudeUnits.Meter
                                                  ? AltitudeUnitTypeCode.Meter
                                                  : AltitudeUnitTypeCode.Foot), model.PalettePath);
 
@@ -417,7 +420,7 @@ namespace ImportFBXTool
 
                 creator.AddBIMDataSource(model.Title, model.InputPath, wkt, x[0],
                     y[0], model.Altitude, model.Scale, null,
-                                                (model.AltitudeUnits == UnitNameTypeCode.Meter
+                                                (model.AltitudeUnits == AltitudeUnits.Meter
                                                      ? AltitudeUnitTypeCode.Meter
                                                      : AltitudeUnitTypeCode.Foot), model.PalettePath);
 
