@@ -82,23 +82,19 @@ namespace RENNOTIA.UploadServiceAPI
             return Http.Post(serviceUrl + operation, cookie, body ?? new byte[0], "application/octet-stream", windowsAuthentication, out _);
         }
 
-        static string Md5(Stream data)
-        {
-            using (var md5 = MD5.Create())
-                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-        }
-
         // The file's identity on the server: MD5 of its bytes, followed by extraChecksumId when given.
         static string Checksum(string path, string extraChecksumId)
         {
-            using (var data = new MemoryStream())
+            using (var md5 = MD5.Create())
+            using (var file = File.OpenRead(path))
             {
-                using (var file = File.OpenRead(path))
-                    file.CopyTo(data);
+                var buffer = new byte[SliceSize];
+                int read;
+                while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
+                    md5.TransformBlock(buffer, 0, read, null, 0);
                 var extra = Encoding.UTF8.GetBytes(extraChecksumId ?? "");
-                data.Write(extra, 0, extra.Length);
-                data.Position = 0;
-                return Md5(data);
+                md5.TransformFinalBlock(extra, 0, extra.Length);
+                return BitConverter.ToString(md5.Hash).Replace("-", "").ToLowerInvariant();
             }
         }
 
@@ -132,9 +128,9 @@ namespace RENNOTIA.UploadServiceAPI
 
                     var extraParams = Query(new JObject { ["checksum"] = checksum, ["existingFlyId"] = existingFlyId,
                         ["flyContainedLayersArray"] = flyContainedLayersArray, ["zipContainedFilesArray"] = zipContainedFilesArray }.ToString(Newtonsoft.Json.Formatting.None));
+                    var hash = Checksum(path, null);
                     using (var file = File.OpenRead(path))
                     {
-                        var hash = Md5(file);
                         var uploadId = JToken.Parse(Post("GetResumeUploadIdentifier?relativePath=" + relativePath)).ToString();
                         var sent = (long?)JArray.Parse(Post("GetUploadStatus?uploadIden=" + uploadId + "&relativePath=" + relativePath)).FirstOrDefault()?["CurrentSize"] ?? 0;
                         do

@@ -35,10 +35,11 @@ namespace SignApk
 		public static void SignPackage(Stream input, X509Certificate2 cert, Stream output, bool signWholeFile,
 			AsymmetricAlgorithm privateKey, string digestAlgorithmOid, string timeStampURL, string timeStampDigestAlgorithm)
 		{
+			var signerCert = DotNetUtilities.FromX509Certificate(cert);
 			var generator = new CmsSignedDataGenerator();
 			generator.AddSigner(DotNetUtilities.GetKeyPair(privateKey ?? cert.PrivateKey).Private,
-				DotNetUtilities.FromX509Certificate(cert), digestAlgorithmOid ?? CmsSignedGenerator.DigestSha256);
-			generator.AddCertificate(DotNetUtilities.FromX509Certificate(cert));
+				signerCert, digestAlgorithmOid ?? CmsSignedGenerator.DigestSha256);
+			generator.AddCertificate(signerCert);
 
 			var zipped = new MemoryStream();
 			using (var inZip = new ZipFile(input) { IsStreamOwner = false })
@@ -49,11 +50,12 @@ namespace SignApk
 				{
 					if (entry.Name == ManifestName || entry.Name == SignatureName || entry.Name == SignatureBlockName)
 						continue;
-					var data = new MemoryStream();
-					inZip.GetInputStream(entry).CopyTo(data);
+					var copy = new MemoryStream();
+					inZip.GetInputStream(entry).CopyTo(copy);
+					var data = copy.ToArray();
 					if (entry.IsFile)
-						manifest[entry.Name] = new Attributes { { "SHA1-Digest", Base64Sha1(data.ToArray()) } };
-					PutEntry(outZip, entry.Name, data.ToArray(), entry.DateTime);
+						manifest[entry.Name] = new Attributes { { "SHA1-Digest", Base64Sha1(data) } };
+					PutEntry(outZip, entry.Name, data, entry.DateTime);
 				}
 
 				var mf = new StringBuilder("Manifest-Version: 1.0\r\nCreated-By: SignApk\r\n\r\n");
@@ -83,7 +85,7 @@ namespace SignApk
 			}
 
 			// The archive has no comment yet, so the comment starts at its end.
-			var signed = generator.Generate(new CmsProcessableByteArray(bytes.Take(bytes.Length - 20).ToArray()), false);
+			var signed = generator.Generate(new CmsProcessableByteArray(new MemoryStream(bytes, 0, bytes.Length - 20).ToArray()), false);
 			if (timeStampURL != null)
 			{
 				var signer = AddTimeStamp(signed.GetSignerInfos().First(), timeStampURL, timeStampDigestAlgorithm);
