@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using DrariNor;
+using Ionic.Zip;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Pkcs;
 using Xunit;
 
 public class SigningTests
@@ -39,6 +43,12 @@ public class SigningTests
 
         Assert.True(info.VerifyEntireFile());
         Assert.Equal(4, progress.Count);
+
+        // Signing again over a larger output left from an earlier signing gives a package that verifies.
+        var package = Package(Trusted);
+        File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(package), "package_signed.zip"), new byte[1 << 20]);
+        Assert.True(ZipSigning.SignPRIDAVO(package, Path.Combine(Path.GetDirectoryName(package), "signer.pfx"), TestCerts.Password));
+        Assert.True(new DrariNorInfo(package).VerifyEntireFile());
     }
 
     [Fact]
@@ -66,7 +76,7 @@ public class SigningTests
             var info = new DrariNorInfo(Package(Trusted, url));
             Assert.True(info.VerifyEntireFile());
             Assert.True(info.HasTimeStamp);
-            Assert.Equal(DateTime.Now.ToShortDateString(), info.SignatureProperties["Timestamped"]);
+            Assert.Equal(DateTime.UtcNow.ToShortDateString(), info.SignatureProperties["Timestamped"]);
             Assert.True(Math.Abs((DateTime.UtcNow - info.TimeStampDate.Value).TotalMinutes) < 5);
         }
         finally
@@ -96,5 +106,64 @@ public class SigningTests
         Assert.False(info.IsCertificateTrusted);
         Assert.Equal("Certificate can not be validated", info.EntireFileStatus);
         Assert.Equal("False", info.SignatureProperties["Verify Status"]);
+    }
+
+    [Fact]
+    public void SignatureFileIsSignedAndChangedEntriesAreFound()
+    {
+        var package = Package(Trusted);
+        using (var zip = ZipFile.Read(package))
+        {
+            var sf = Extract(zip, "META-INF/CERT.SF");
+            var signed = new CmsSignedData(new CmsProcessableByteArray(sf), Extract(zip, "META-INF/CERT.RSA"));
+            var signer = signed.GetSignerInfos().GetSigners().Single();
+            Assert.True(signer.Verify(signed.GetCertificates().EnumerateMatches(signer.SignerID).Single()));
+        }
+
+        Assert.Equal("Manifest item plugin.txt failed hash check", VerifyChanged(package, zip => zip.UpdateEntry("plugin.txt", "changed")));
+        Assert.Equal("Extra file found: extra.txt", VerifyChanged(package, zip => zip.AddEntry("extra.txt", "extra")));
+        Assert.Equal("Manifest failed hash check", VerifyChanged(package,
+            zip => zip.UpdateEntry("META-INF/MANIFEST.MF", Extract(zip, "META-INF/MANIFEST.MF").Concat(new byte[] { 13, 10 }).ToArray())));
+    }
+
+    static byte[] Extract(ZipFile zip, string name)
+    {
+        var data = new MemoryStream();
+        zip[name].Extract(data);
+        return data.ToArray();
+    }
+
+    // Changes a copy of a signed package, signs the whole copy again as SignApk does (a detached
+    // CMS signature in the zip comment, then the 6-byte footer) and verifies its entries.
+    static string VerifyChanged(string package, Action<ZipFile> change)
+    {
+        var copy = Path.Combine(TestCerts.NewFolder(), "changed.zip");
+        using (var zip = ZipFile.Read(package))
+        {
+            change(zip);
+            zip.Comment = null;
+            zip.Save(copy);
+        }
+        var store = new Pkcs12StoreBuilder().Build();
+        using (var pfx = File.OpenRead(Path.Combine(Path.GetDirectoryName(package), "signer.pfx")))
+            store.Load(pfx, TestCerts.Password.ToCharArray());
+        var alias = store.Aliases.First(store.IsKeyEntry);
+        var generator = new CmsSignedDataGenerator();
+        generator.AddSigner(store.GetKey(alias).Key, store.GetCertificate(alias).Certificate, CmsSignedGenerator.DigestSha256);
+        generator.AddCertificate(store.GetCertificate(alias).Certificate);
+        var bytes = File.ReadAllBytes(copy);
+        var signature = generator.Generate(new CmsProcessableByteArray(bytes.Take(bytes.Length - 20).ToArray()), false).GetEncoded();
+        var size = (short)(signature.Length + 6);
+        bytes[bytes.Length - 2] = (byte)size;
+        bytes[bytes.Length - 1] = (byte)(size >> 8);
+        using (var writer = new BinaryWriter(File.Create(copy)))
+        {
+            writer.Write(bytes);
+            writer.Write(signature);
+            writer.Write(size);
+            writer.Write((ushort)0xFFFF);
+            writer.Write(size);
+        }
+        return ZipSigning.VerifySignedZip(copy);
     }
 }

@@ -254,7 +254,7 @@ namespace DrariNor
         public static void CreateSignedZip(X509Certificate2 cert, string inputFile, string outputFile, AsymmetricAlgorithm privateKey = null, string digestAlgorithmOid = null, string timeStampURL = null, string timeStampDigestAlgorithm = null)
         {
             using (var inFileStream = File.Open(inputFile, FileMode.Open))
-            using (var outFileStream = File.Open(outputFile, FileMode.OpenOrCreate))
+            using (var outFileStream = File.Open(outputFile, FileMode.Create))
             {
                 SignApk.SignApk.SignPackage(inFileStream, cert, outFileStream, true, privateKey, digestAlgorithmOid, timeStampURL, timeStampDigestAlgorithm);
             }
