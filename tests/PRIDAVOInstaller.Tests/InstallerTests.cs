@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -9,6 +12,8 @@ public class InstallerTests
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     static readonly TestCerts Certs = new TestCerts();
+    static readonly MethodInfo Main = typeof(PRIDAVOInstaller.PRIDAVO).Assembly.GetType("PRIDAVOInstaller.Program")
+        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 
     // Starts a program as a user would, with HOME at the given folder.
     internal static int Run(string exe, string args, string home)
@@ -86,6 +91,7 @@ public class InstallerTests
     {
         var home = TestCerts.NewFolder();
         Assert.Equal(0, Install("/check", home));
+        Assert.Equal(-1, (int)Main.Invoke(null, new object[] { new[] { "/?", "/s" } }));
         Assert.Equal(4, Install(Path.Combine(home, "missing.zip") + " /s", home));
 
         var pluginName = Guid.NewGuid().ToString("N") + ".txt";
@@ -113,18 +119,85 @@ public class InstallerTests
         Assert.Equal(4, Run(passthrough, "missing.zip /s", home));
         Assert.Equal(0, Run(passthrough, "\"" + package + "\" /s", home));
         Assert.Single(Find(home, "plugin.txt"));
+
+        // Without the installer, the one in PRIDAVOInstallerCompat gets the call; without both, 1.
+        var compat = Directory.CreateDirectory(Path.Combine(plugin, "PRIDAVOInstallerCompat")).FullName;
+        foreach (var file in Directory.GetFiles(plugin))
+            File.Move(file, Path.Combine(compat, Path.GetFileName(file)));
+        Assert.Equal(4, Run(passthrough, "missing.zip /s", home));
+        Assert.Equal(0, Run(passthrough, "/check", home));
+        File.Delete(Path.Combine(compat, "PRIDAVOInstaller.exe"));
+        Assert.Equal(1, Run(passthrough, "/check", home));
     }
 
     [Fact]
-    public void PopupButtonsGiveTheResultsMainChecks()
+    public void InteractiveInstallShowsThePackageAndExtractsOnYes()
     {
-        foreach (var button in new[] { "buttonYes", "buttonNo" })
+        // Mono takes the user's application data folder and certificate stores from XDG_CONFIG_HOME.
+        var config = TestCerts.NewFolder();
+        var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
         {
-            using (var popup = new PRIDAVOInstaller.UACPopup("Title", "package.zip", "Title: x\n", null, false))
-            {
-                popup.Shown += (s, e) => ((Button)popup.Controls[button]).PerformClick();
-                Assert.Equal(button == "buttonYes" ? DialogResult.Yes : DialogResult.No, popup.ShowDialog());
-            }
+            Certs.Trust(config);
+            var package = TestCerts.Package(Certs, null, "plugin.txt", "plug-in");
+            var shown = new List<string>();
+
+            Assert.Equal(-1, Interactive(package, "buttonNo", shown));
+            Assert.Empty(Find(config, "plugin.txt"));
+
+            Assert.Equal(0, Interactive(package, "buttonYes", shown));
+            var popup = Assert.Single(shown.Distinct());
+            Assert.Contains("Test package", popup);
+            Assert.Contains("Signature status: Verified", popup);
+            Assert.Equal("Add-ons", Path.GetFileName(Path.GetDirectoryName(Assert.Single(Find(config, "plugin.txt")))));
         }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+        }
+    }
+
+    // Runs the installer's Main on an STA thread, presses the button of the confirmation popup
+    // (adding its texts to shown) and closes the message box that follows; returns Main's answer.
+    static int Interactive(string package, string button, List<string> shown)
+    {
+        // Main keeps its progress bar in a static field, as it runs once in a process.
+        Main.DeclaringType.GetField("standardProgressBar", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        object result = null;
+        var thread = new Thread(() =>
+        {
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
+                    {
+                        if (form is PRIDAVOInstaller.UACPopup)
+                        {
+                            shown.Add(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text)));
+                            ((Button)form.Controls[button]).PerformClick();
+                        }
+                        else if (form.GetType().Name == "MessageBoxForm")
+                            form.Close();
+                    }
+                };
+                timer.Start();
+                try
+                {
+                    result = Main.Invoke(null, new object[] { new[] { package } });
+                }
+                catch (Exception e)
+                {
+                    result = e;
+                }
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (result is Exception failure)
+            throw failure;
+        return (int)result;
     }
 }
