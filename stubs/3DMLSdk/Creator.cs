@@ -63,8 +63,8 @@ namespace _3DML.Api
                         for (int step = 0; step < steps && !abortRequested; step++)
                         {
                             OnProgress?.Invoke((double)step / steps);
-                            int start = input.Length * step / steps;
-                            output.Write(input, start, input.Length * (step + 1) / steps - start);
+                            int start = (int)((long)input.Length * step / steps);
+                            output.Write(input, start, (int)((long)input.Length * (step + 1) / steps) - start);
                             Thread.Sleep(50);
                         }
                     }

@@ -35,10 +35,11 @@ namespace SGWorldAPI
 
         public Terrain Terrain { get; }
 
+        // An option missing from the file reads 0, as an unset option does.
         public object GetOptionParam(string name)
         {
             var text = GetText(name);
-            return int.TryParse(text, out var number) ? (object)number : text;
+            return text == null ? 0 : int.TryParse(text, out var number) ? (object)number : text;
         }
 
         string GetText(string name)

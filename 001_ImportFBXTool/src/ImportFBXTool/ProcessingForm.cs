@@ -79,7 +79,8 @@ namespace ImportFBXTool
         {
             Application.OpenForms[0].Enabled = true;
 
-            if (pf == null) Thread.Sleep(500);
+            // the splash thread may not have made its window yet: wait for it, then close it
+            while (pf == null || !pf.IsHandleCreated) Thread.Sleep(10);
 
             var splash = pf;
             pf = null;
