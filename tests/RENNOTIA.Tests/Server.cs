@@ -11,19 +11,27 @@ public static class Server
 
     static Server()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
         Storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(Storage, "users.txt"), "alice:secret\nbob:pw\n");
-        UploadHost.Start(Url, Storage);
+        Url = Start(Storage);
     }
 
-    // Posts to the service (or to the sign-in endpoint); answers the status and the text.
+    // Starts a host over a storage folder on a free loopback port; answers its URL.
+    public static string Start(string storage)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        File.WriteAllText(Path.Combine(storage, "users.txt"), "alice:secret\nbob:pw\n");
+        UploadHost.Start(url, storage);
+        return url;
+    }
+
+    // Posts to the service (or to the sign-in endpoint) of the first host, or of the host that
+    // the path names; answers the status and the text.
     public static HttpStatusCode Post(string path, string cookie, byte[] body, out string text, string contentType = "application/octet-stream")
     {
-        var request = (HttpWebRequest)WebRequest.Create(Url + path);
+        var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Url), path));
         request.Method = "POST";
         request.ContentType = contentType;
         if (cookie != null)
@@ -49,9 +57,9 @@ public static class Server
 
     [ThreadStatic] public static string LastCookie;
 
-    public static string SignIn(string user, string password)
+    public static string SignIn(string user, string password, string url = "")
     {
-        Post("login/", null, System.Text.Encoding.UTF8.GetBytes("username=" + user + "&password=" + password), out _, "application/x-www-form-urlencoded");
+        Post(url + "login/", null, System.Text.Encoding.UTF8.GetBytes("username=" + user + "&password=" + password), out _, "application/x-www-form-urlencoded");
         return LastCookie;
     }
 }

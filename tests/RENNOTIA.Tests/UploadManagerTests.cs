@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using RENNOTIA.UploadServiceAPI;
 using Xunit;
 
@@ -57,8 +61,11 @@ public class UploadManagerTests : IUploadComEvents
     public void WrongPasswordGivesLastErrorAndNoCookie()
     {
         ISGLoginHelper login = new SGLoginHelper();
+        Assert.NotNull(login.LoginSG("alice", "secret", Server.Url + "login/"));
         Assert.Null(login.LoginSG("alice", "wrong", Server.Url + "login/"));
         Assert.Contains("401", login.LastError);
+        Assert.Null(login.ConnectedUsername);
+        Assert.Null(login.SGVersion);
         Assert.Throws<UnauthorizedAccessException>(() => new SGUploadManager().Connect("SGSession=forged", Server.Url));
     }
 
@@ -74,6 +81,44 @@ public class UploadManagerTests : IUploadComEvents
 
         Assert.Equal(catalogId, Upload(manager, path, out slices));
         Assert.Equal(0, slices);
+    }
+
+    // Puts the first slice of a file on the server, as an upload broken off after it; answers the upload id.
+    static string FirstSliceOnServer(string cookie, string path)
+    {
+        var data = File.ReadAllBytes(path);
+        string hash, id;
+        using (var md5 = MD5.Create())
+            hash = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        Assert.Equal(HttpStatusCode.OK, Server.Post("upload/GetNewUploadIdentifier", cookie, null, out id));
+        id = JToken.Parse(id).ToString();
+        Assert.Equal(HttpStatusCode.OK, Server.Post("upload/UploadSlice?uploadIden=" + id + "&relativePath=" + Path.GetFileName(path) + "&sliceStart=0&sliceSize=65536&totalSize="
+            + data.Length + "&fileHash=" + hash + "&modifiedTicks=0&extraParams=", cookie, data.Take(65536).ToArray(), out _));
+        return id;
+    }
+
+    [Fact]
+    public void UploadHalfOnTheServerIsContinuedOnlyForTheSameFile()
+    {
+        var cookie = Server.SignIn("alice", "secret");
+        var manager = Connect("alice", "secret");
+        var path = NewFile(256 * 1024);
+        var id = FirstSliceOnServer(cookie, path);
+
+        manager.BeginUpload(path, path, "Layer", "", "", UploadPermission.PRIVATE, UploadPermission.PRIVATE);
+        Assert.Equal("progress 50", Next());
+        Assert.Equal("progress 75", Next());
+        Assert.Equal("progress 100", Next());
+        Assert.StartsWith("finished ", Next());
+        Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(Server.Storage, "files", id, Path.GetFileName(path))));
+
+        // Another file under the name of a broken-off upload starts a new upload from its start.
+        var broken = NewFile(100 * 1024);
+        FirstSliceOnServer(cookie, broken);
+        var other = Path.Combine(Directory.CreateDirectory(Path.Combine(Server.Storage, "other")).FullName, Path.GetFileName(broken));
+        File.Copy(NewFile(100 * 1024), other);
+        Upload(manager, other, out int progressEvents);
+        Assert.Equal(2, progressEvents);
     }
 
     [Fact]

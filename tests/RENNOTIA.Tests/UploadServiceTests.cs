@@ -14,9 +14,9 @@ public class UploadServiceTests
             return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
 
-    static JToken Call(string cookie, string operation, byte[] body = null)
+    static JToken Call(string cookie, string operation, byte[] body = null, string url = "")
     {
-        Assert.Equal(HttpStatusCode.OK, Server.Post("upload/" + operation, cookie, body, out var text));
+        Assert.Equal(HttpStatusCode.OK, Server.Post(url + "upload/" + operation, cookie, body, out var text));
         return JToken.Parse(text);
     }
 
@@ -27,11 +27,16 @@ public class UploadServiceTests
     }
 
     // Uploads data in one slice and imports it as a layer; answers the layer's catalog id.
-    internal static long UploadLayer(string cookie, string path, byte[] data)
+    internal static long UploadLayer(string cookie, string path, byte[] data, string url = "")
     {
-        var id = (string)Call(cookie, "GetNewUploadIdentifier");
-        Call(cookie, Slice(id, path, data, 0, data.Length, Md5(data)), data);
-        return (long)Call(cookie, "ImportLayer?relativePath=" + path + "&layerName=Layer&description=Test layer&tags=t&read=4&write=2&fileType=1&blockWidth=0&dataFolderId=")[0]["CatalogId"];
+        var id = (string)Call(cookie, "GetNewUploadIdentifier", null, url);
+        Call(cookie, Slice(id, path, data, 0, data.Length, Md5(data)), data, url);
+        return (long)Call(cookie, ImportLayer(path, "4"), null, url)[0]["CatalogId"];
+    }
+
+    static string ImportLayer(string path, string read)
+    {
+        return "ImportLayer?relativePath=" + path + "&layerName=Layer&description=Test layer&tags=t&read=" + read + "&write=2&fileType=1&blockWidth=0&dataFolderId=";
     }
 
     [Fact]
@@ -65,6 +70,21 @@ public class UploadServiceTests
 
         Assert.Null(Server.SignIn("alice", "wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, Server.Post("upload/GetNewUploadIdentifier", "SGSession=forged", null, out _));
+
+        // An id that is no upload identifier, and another user's upload, are refused.
+        var outside = Guid.NewGuid().ToString("N") + ".bin";
+        Assert.Equal(HttpStatusCode.BadRequest, Server.Post("upload/" + Slice("..%2F..%2Fx", outside, data, 0, 3, Md5(data)), cookie, data, out _));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Server.Storage), "x", outside)));
+        var part = data.Take(2).ToArray();
+        Call(cookie, Slice(id, "mine.bin", data, 0, 2, Md5(data)), part);
+        Assert.Equal(HttpStatusCode.Forbidden, Server.Post("upload/" + Slice(id, "mine.bin", data, 0, 2, Md5(data)), Server.SignIn("bob", "pw"), new byte[] { 7, 7 }, out _));
+        Assert.Equal(part, File.ReadAllBytes(Path.Combine(Server.Storage, "files", id, "mine.bin")));
+
+        // A layer whose permissions are no numbers is not imported.
+        var layer = Guid.NewGuid().ToByteArray();
+        Call(cookie, Slice((string)Call(cookie, "GetNewUploadIdentifier"), "layer.bin", layer, 0, layer.Length, Md5(layer)), layer);
+        Assert.Equal(HttpStatusCode.BadRequest, Server.Post("upload/" + ImportLayer("layer.bin", "abc"), cookie, null, out _));
+        Assert.Equal(0, (long)Call(cookie, "GetMetaData?relativePath=layer.bin&hashcode=" + Md5(layer)).Single()["CatalogId"]);
     }
 
     [Fact]
@@ -89,5 +109,13 @@ public class UploadServiceTests
         Assert.False((bool)Call(bob, "GetUserPermissionsForLayer?layerId=999999")["LayerExists"]);
 
         Assert.Equal(usedBefore + data.Length, (double)Call(alice, "GetStorageStatus")["UserStorage"]["CurrentStorage"]);
+
+        // A new service over the same storage folder reads the catalog back.
+        var storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var first = Server.Start(storage);
+        catalogId = UploadLayer(Server.SignIn("alice", "secret", first), "layer.bin", data, first);
+        var second = Server.Start(storage);
+        found = Call(Server.SignIn("alice", "secret", second), "GetMetaData?relativePath=layer.bin&hashcode=" + Md5(data), null, second).Single();
+        Assert.Equal(catalogId, (long)found["CatalogId"]);
     }
 }

@@ -150,9 +150,14 @@ namespace RENNOTIA.UploadService
             var user = CallingUser();
             if (user == null)
                 return Refuse<List<FileData>>(HttpStatusCode.Unauthorized, "Not signed in");
+            // The id names the upload's folder: only ids of the form GetNewUploadIdentifier hands out.
+            if (!Guid.TryParseExact(uploadIden, "N", out _))
+                return Refuse<List<FileData>>(HttpStatusCode.BadRequest, "Bad upload identifier");
             Entry entry;
             lock (catalog)
             {
+                if (catalog.Entries.Any(e => e.UploadId == uploadIden && e.Data.Owner != user))
+                    return Refuse<List<FileData>>(HttpStatusCode.Forbidden, "The upload belongs to another user");
                 entry = catalog.Entries.FirstOrDefault(e => e.UploadId == uploadIden && e.Data.RelativePath == relativePath);
                 if (entry == null)
                 {
@@ -230,14 +235,18 @@ namespace RENNOTIA.UploadService
                 var entry = catalog.Entries.LastOrDefault(e => e.Complete && e.Data.Owner == user && e.Data.RelativePath == relativePath);
                 if (entry == null)
                     return Refuse<List<FileData>>(HttpStatusCode.NotFound, "No uploaded file at " + relativePath);
+                long folderId = 0;
+                if (!int.TryParse(read, out int readPermission) || !int.TryParse(write, out int writePermission)
+                    || !string.IsNullOrEmpty(dataFolderId) && !long.TryParse(dataFolderId, out folderId))
+                    return Refuse<List<FileData>>(HttpStatusCode.BadRequest, "read, write and dataFolderId must be numbers");
                 var data = entry.Data;
                 data.CatalogId = ++catalog.LastCatalogId;
                 data.CatalogIdOut = data.CatalogId.ToString();
                 data.LayerName = layerName;
                 data.LayerType = fileType;
-                data.ReadPermission = int.Parse(read);
-                data.WritePermission = int.Parse(write);
-                data.DataFolderId = string.IsNullOrEmpty(dataFolderId) ? 0 : long.Parse(dataFolderId);
+                data.ReadPermission = readPermission;
+                data.WritePermission = writePermission;
+                data.DataFolderId = folderId;
                 entry.Description = description;
                 entry.Tags = tags;
                 Save();

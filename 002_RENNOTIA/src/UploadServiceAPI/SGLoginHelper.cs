@@ -31,7 +31,7 @@ namespace RENNOTIA.UploadServiceAPI
 
         string Login(string loginUrl, string form, bool windowsAuthentication)
         {
-            LastError = null;
+            LastError = ConnectedUsername = SGVersion = null;
             try
             {
                 var answer = JObject.Parse(Http.Post(loginUrl, null, Encoding.UTF8.GetBytes(form), "application/x-www-form-urlencoded", windowsAuthentication, out var cookie));

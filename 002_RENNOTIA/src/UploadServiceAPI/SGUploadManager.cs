@@ -132,7 +132,14 @@ namespace RENNOTIA.UploadServiceAPI
                     using (var file = File.OpenRead(path))
                     {
                         var uploadId = JToken.Parse(Post("GetResumeUploadIdentifier?relativePath=" + relativePath)).ToString();
-                        var sent = (long?)JArray.Parse(Post("GetUploadStatus?uploadIden=" + uploadId + "&relativePath=" + relativePath)).FirstOrDefault()?["CurrentSize"] ?? 0;
+                        var status = JArray.Parse(Post("GetUploadStatus?uploadIden=" + uploadId + "&relativePath=" + relativePath)).FirstOrDefault();
+                        // An unfinished upload of another file under the same name is not continued.
+                        if (status != null && (string)status["FileHash"] != hash)
+                        {
+                            uploadId = JToken.Parse(Post("GetNewUploadIdentifier")).ToString();
+                            status = null;
+                        }
+                        var sent = (long?)status?["CurrentSize"] ?? 0;
                         do
                         {
                             while (Pause)
