@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using DrariNor;
 using Ionic.Zip;
 using Org.BouncyCastle.Cms;
-using Org.BouncyCastle.Pkcs;
 using Xunit;
 
 public class SigningTests
@@ -133,8 +133,7 @@ public class SigningTests
         return data.ToArray();
     }
 
-    // Changes a copy of a signed package, signs the whole copy again as SignApk does (a detached
-    // CMS signature in the zip comment, then the 6-byte footer) and verifies its entries.
+    // Changes a copy of a signed package, signs the whole copy again and verifies its entries.
     static string VerifyChanged(string package, Action<ZipFile> change)
     {
         var copy = Path.Combine(TestCerts.NewFolder(), "changed.zip");
@@ -144,26 +143,9 @@ public class SigningTests
             zip.Comment = null;
             zip.Save(copy);
         }
-        var store = new Pkcs12StoreBuilder().Build();
-        using (var pfx = File.OpenRead(Path.Combine(Path.GetDirectoryName(package), "signer.pfx")))
-            store.Load(pfx, TestCerts.Password.ToCharArray());
-        var alias = store.Aliases.First(store.IsKeyEntry);
-        var generator = new CmsSignedDataGenerator();
-        generator.AddSigner(store.GetKey(alias).Key, store.GetCertificate(alias).Certificate, CmsSignedGenerator.DigestSha256);
-        generator.AddCertificate(store.GetCertificate(alias).Certificate);
         var bytes = File.ReadAllBytes(copy);
-        var signature = generator.Generate(new CmsProcessableByteArray(bytes.Take(bytes.Length - 20).ToArray()), false).GetEncoded();
-        var size = (short)(signature.Length + 6);
-        bytes[bytes.Length - 2] = (byte)size;
-        bytes[bytes.Length - 1] = (byte)(size >> 8);
-        using (var writer = new BinaryWriter(File.Create(copy)))
-        {
-            writer.Write(bytes);
-            writer.Write(signature);
-            writer.Write(size);
-            writer.Write((ushort)0xFFFF);
-            writer.Write(size);
-        }
+        using (var output = File.Create(copy))
+            SignApk.SignApk.SignWholeFile(bytes, new X509Certificate2(Path.Combine(Path.GetDirectoryName(package), "signer.pfx"), TestCerts.Password), output);
         return ZipSigning.VerifySignedZip(copy);
     }
 }

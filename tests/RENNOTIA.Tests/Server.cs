@@ -11,8 +11,13 @@ public static class Server
 
     static Server()
     {
-        Storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        Storage = NewFolder();
         Url = Start(Storage);
+    }
+
+    public static string NewFolder()
+    {
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
     }
 
     // Starts a host over a storage folder on a free loopback port; answers its URL.

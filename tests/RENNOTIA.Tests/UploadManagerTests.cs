@@ -2,11 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
-using Newtonsoft.Json.Linq;
 using RENNOTIA.UploadServiceAPI;
 using Xunit;
 
@@ -87,13 +84,8 @@ public class UploadManagerTests : IUploadComEvents
     static string FirstSliceOnServer(string cookie, string path)
     {
         var data = File.ReadAllBytes(path);
-        string hash, id;
-        using (var md5 = MD5.Create())
-            hash = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-        Assert.Equal(HttpStatusCode.OK, Server.Post("upload/GetNewUploadIdentifier", cookie, null, out id));
-        id = JToken.Parse(id).ToString();
-        Assert.Equal(HttpStatusCode.OK, Server.Post("upload/UploadSlice?uploadIden=" + id + "&relativePath=" + Path.GetFileName(path) + "&sliceStart=0&sliceSize=65536&totalSize="
-            + data.Length + "&fileHash=" + hash + "&modifiedTicks=0&extraParams=", cookie, data.Take(65536).ToArray(), out _));
+        var id = (string)UploadServiceTests.Call(cookie, "GetNewUploadIdentifier");
+        UploadServiceTests.Call(cookie, UploadServiceTests.Slice(id, Path.GetFileName(path), data, 0, 65536, UploadServiceTests.Md5(data)), data.Take(65536).ToArray());
         return id;
     }
 

@@ -8,19 +8,19 @@ using Xunit;
 
 public class UploadServiceTests
 {
-    static string Md5(byte[] data)
+    internal static string Md5(byte[] data)
     {
         using (var md5 = MD5.Create())
             return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
 
-    static JToken Call(string cookie, string operation, byte[] body = null, string url = "")
+    internal static JToken Call(string cookie, string operation, byte[] body = null, string url = "")
     {
         Assert.Equal(HttpStatusCode.OK, Server.Post(url + "upload/" + operation, cookie, body, out var text));
         return JToken.Parse(text);
     }
 
-    static string Slice(string id, string path, byte[] data, int start, int size, string hash)
+    internal static string Slice(string id, string path, byte[] data, int start, int size, string hash)
     {
         return "UploadSlice?uploadIden=" + id + "&relativePath=" + path + "&sliceStart=" + start + "&sliceSize=" + size
             + "&totalSize=" + data.Length + "&fileHash=" + hash + "&modifiedTicks=0&extraParams=";
@@ -111,7 +111,7 @@ public class UploadServiceTests
         Assert.Equal(usedBefore + data.Length, (double)Call(alice, "GetStorageStatus")["UserStorage"]["CurrentStorage"]);
 
         // A new service over the same storage folder reads the catalog back.
-        var storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var storage = Server.NewFolder();
         var first = Server.Start(storage);
         catalogId = UploadLayer(Server.SignIn("alice", "secret", first), "layer.bin", data, first);
         var second = Server.Start(storage);

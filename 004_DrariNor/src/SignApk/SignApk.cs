@@ -34,11 +34,7 @@ namespace SignApk
 		public static void SignPackage(Stream input, X509Certificate2 cert, Stream output, bool signWholeFile,
 			AsymmetricAlgorithm privateKey, string digestAlgorithmOid, string timeStampURL, string timeStampDigestAlgorithm)
 		{
-			var signerCert = DotNetUtilities.FromX509Certificate(cert);
-			var generator = new CmsSignedDataGenerator();
-			generator.AddSigner(DotNetUtilities.GetKeyPair(privateKey ?? cert.PrivateKey).Private,
-				signerCert, digestAlgorithmOid ?? CmsSignedGenerator.DigestSha256);
-			generator.AddCertificate(signerCert);
+			var generator = Generator(cert, privateKey, digestAlgorithmOid);
 
 			var zipped = new MemoryStream();
 			using (var inZip = new ZipFile(input) { IsStreamOwner = false })
@@ -77,12 +73,30 @@ namespace SignApk
 			}
 
 			var bytes = zipped.ToArray();
-			if (!signWholeFile)
-			{
+			if (signWholeFile)
+				WriteSignedWholeFile(bytes, generator, output, timeStampURL, timeStampDigestAlgorithm);
+			else
 				output.Write(bytes, 0, bytes.Length);
-				return;
-			}
+		}
 
+		// Writes a zip archive that has no comment yet with the whole-file signature, as SignPackage does.
+		public static void SignWholeFile(byte[] bytes, X509Certificate2 cert, Stream output)
+		{
+			WriteSignedWholeFile(bytes, Generator(cert, null, null), output, null, null);
+		}
+
+		static CmsSignedDataGenerator Generator(X509Certificate2 cert, AsymmetricAlgorithm privateKey, string digestAlgorithmOid)
+		{
+			var signerCert = DotNetUtilities.FromX509Certificate(cert);
+			var generator = new CmsSignedDataGenerator();
+			generator.AddSigner(DotNetUtilities.GetKeyPair(privateKey ?? cert.PrivateKey).Private,
+				signerCert, digestAlgorithmOid ?? CmsSignedGenerator.DigestSha256);
+			generator.AddCertificate(signerCert);
+			return generator;
+		}
+
+		static void WriteSignedWholeFile(byte[] bytes, CmsSignedDataGenerator generator, Stream output, string timeStampURL, string timeStampDigestAlgorithm)
+		{
 			// The archive has no comment yet, so the comment starts at its end.
 			var signed = generator.Generate(new CmsProcessableByteArray(new MemoryStream(bytes, 0, bytes.Length - 20).ToArray()), false);
 			if (timeStampURL != null)
