@@ -97,20 +97,21 @@ public class UploadManagerTests : IUploadComEvents
         var path = NewFile(256 * 1024);
         var id = FirstSliceOnServer(cookie, path);
 
+        // Another file under the name of the broken-off upload starts a new upload from its start.
+        var other = Path.Combine(Directory.CreateDirectory(Path.Combine(Server.Storage, "other")).FullName, Path.GetFileName(path));
+        File.Copy(NewFile(100 * 1024), other);
+        var otherLayer = Upload(manager, other, out int progressEvents);
+        Assert.Equal(2, progressEvents);
+
+        // The broken-off file itself continues where it stopped and becomes its own layer.
         manager.BeginUpload(path, path, "Layer", "", "", UploadPermission.PRIVATE, UploadPermission.PRIVATE);
         Assert.Equal("progress 50", Next());
         Assert.Equal("progress 75", Next());
         Assert.Equal("progress 100", Next());
-        Assert.StartsWith("finished ", Next());
+        var layer = Next().Substring("finished ".Length);
         Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(Server.Storage, "files", id, Path.GetFileName(path))));
-
-        // Another file under the name of a broken-off upload starts a new upload from its start.
-        var broken = NewFile(100 * 1024);
-        FirstSliceOnServer(cookie, broken);
-        var other = Path.Combine(Directory.CreateDirectory(Path.Combine(Server.Storage, "other")).FullName, Path.GetFileName(broken));
-        File.Copy(NewFile(100 * 1024), other);
-        Upload(manager, other, out int progressEvents);
-        Assert.Equal(2, progressEvents);
+        Assert.Contains("\"CatalogId\":" + layer + ",", manager.GetInfo(path));
+        Assert.Contains("\"CatalogId\":" + otherLayer + ",", manager.GetInfo(other));
     }
 
     [Fact]

@@ -71,13 +71,14 @@ public class UploadServiceTests
         Assert.Null(Server.SignIn("alice", "wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, Server.Post("upload/GetNewUploadIdentifier", "SGSession=forged", null, out _));
 
-        // An id that is no upload identifier, and another user's upload, are refused.
+        // An id that is no upload identifier, or only in another spelling, and another user's upload, are refused.
         var outside = Guid.NewGuid().ToString("N") + ".bin";
         Assert.Equal(HttpStatusCode.BadRequest, Server.Post("upload/" + Slice("..%2F..%2Fx", outside, data, 0, 3, Md5(data)), cookie, data, out _));
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Server.Storage), "x", outside)));
         var part = data.Take(2).ToArray();
         Call(cookie, Slice(id, "mine.bin", data, 0, 2, Md5(data)), part);
         Assert.Equal(HttpStatusCode.Forbidden, Server.Post("upload/" + Slice(id, "mine.bin", data, 0, 2, Md5(data)), Server.SignIn("bob", "pw"), new byte[] { 7, 7 }, out _));
+        Assert.Equal(HttpStatusCode.BadRequest, Server.Post("upload/" + Slice(id.ToUpperInvariant(), "mine.bin", data, 0, 2, Md5(data)), Server.SignIn("bob", "pw"), new byte[] { 7, 7 }, out _));
         Assert.Equal(part, File.ReadAllBytes(Path.Combine(Server.Storage, "files", id, "mine.bin")));
 
         // A layer whose permissions are no numbers is not imported.

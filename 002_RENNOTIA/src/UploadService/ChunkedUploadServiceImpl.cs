@@ -151,7 +151,7 @@ namespace RENNOTIA.UploadService
             if (user == null)
                 return Refuse<List<FileData>>(HttpStatusCode.Unauthorized, "Not signed in");
             // The id names the upload's folder: only ids of the form GetNewUploadIdentifier hands out.
-            if (!Guid.TryParseExact(uploadIden, "N", out _))
+            if (!Guid.TryParseExact(uploadIden, "N", out var parsedIden) || uploadIden != parsedIden.ToString("N"))
                 return Refuse<List<FileData>>(HttpStatusCode.BadRequest, "Bad upload identifier");
             Entry entry;
             lock (catalog)
@@ -201,6 +201,9 @@ namespace RENNOTIA.UploadService
                         return Refuse<List<FileData>>(HttpStatusCode.BadRequest, "File hash check failed");
                     }
                     entry.Complete = true;
+                    // ImportLayer takes the last listed complete entry: list this one last.
+                    catalog.Entries.Remove(entry);
+                    catalog.Entries.Add(entry);
                 }
                 Save();
                 return new List<FileData> { entry.Data };
