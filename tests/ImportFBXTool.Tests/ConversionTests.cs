@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -67,8 +68,9 @@ public class ConversionTests
     public void RegistryFlagAddsTheO3dmlStep()
     {
         var folder = TestFolder();
-        // Mono's registry: the binary value EnableConvertToO3dml = { 1 } under HKEY_CURRENT_USER.
-        var key = Directory.CreateDirectory(Path.Combine(folder, ".mono/registry/CurrentUser/software/skyline/terraexplorer globals"));
+        // Mono's registry: the binary value EnableConvertToO3dml = { 1 } under the HKEY_CURRENT_USER key that FBXModel reads.
+        var subKey = Regex.Match(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Exe), "../../../FBXModel.cs")), @"HKEY_CURRENT_USER\\([^""]*)").Groups[1].Value;
+        var key = Directory.CreateDirectory(Path.Combine(folder, ".mono/registry/CurrentUser", subKey.ToLowerInvariant().Replace('\\', '/')));
         File.WriteAllText(Path.Combine(key.FullName, "values.xml"),
             "<values>\n<value name=\"EnableConvertToO3dml\"\ntype=\"bytearray\">AQ==</value>\n</values>\n");
 

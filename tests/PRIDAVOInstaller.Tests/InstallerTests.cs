@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -115,7 +116,8 @@ public class InstallerTests
         File.Copy(TestCerts.Package(Certs, null, "plugin.txt", "x"), package);
 
         Assert.Equal(1, Run(passthrough, "\"" + package + "\" /s", home));
-        File.WriteAllText(Path.Combine(root, "TerraExplorer.exe"), "");
+        var hostExe = Regex.Match(File.ReadAllText(Path.Combine(Bin, "../../../../../003_PRIDAVOInstaller/src/PRIDAVOInstallerPassthrough/Program.cs")), @"_EXE = ""(.*)""").Groups[1].Value;
+        File.WriteAllText(Path.Combine(root, hostExe), "");
         Assert.Equal(4, Run(passthrough, "missing.zip /s", home));
         Assert.Equal(0, Run(passthrough, "\"" + package + "\" /s", home));
         Assert.Single(Find(home, "plugin.txt"));

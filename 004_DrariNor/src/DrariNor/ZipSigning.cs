@@ -254,9 +254,10 @@ namespace DrariNor
         public static void CreateSignedZip(X509Certificate2 cert, string inputFile, string outputFile, AsymmetricAlgorithm privateKey = null, string digestAlgorithmOid = null, string timeStampURL = null, string timeStampDigestAlgorithm = null)
         {
             using (var inFileStream = File.Open(inputFile, FileMode.Open))
-            using (var outFileStream = File.Open(outputFile, FileMode.Create))
+            using (var outFileStream = File.Open(outputFile, FileMode.OpenOrCreate))
             {
                 SignApk.SignApk.SignPackage(inFileStream, cert, outFileStream, true, privateKey, digestAlgorithmOid, timeStampURL, timeStampDigestAlgorithm);
+                outFileStream.SetLength(outFileStream.Position);
             }
         }
         public static bool TryGetTimeStampTimeFromSignatureBytes(byte[] signatureBytes, out DateTime timeStampTime)
