@@ -119,4 +119,16 @@ public class UploadServiceTests
         found = Call(Server.SignIn("alice", "secret", second), "GetMetaData?relativePath=layer.bin&hashcode=" + Md5(data), null, second).Single();
         Assert.Equal(catalogId, (long)found["CatalogId"]);
     }
+
+    [Fact]
+    public void PreflightsOfEveryRouteAnswerWithTheCorsHeaders()
+    {
+        foreach (var route in new[] { "GetCapabilities", ImportLayer("layer.bin", "4"), "GetUserPermissionsForLayer?layerId=1", "GetStorageStatus" })
+        {
+            var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Server.Url), "upload/" + route));
+            request.Method = "OPTIONS";
+            using (var response = (HttpWebResponse)request.GetResponse())
+                Assert.Equal("*", response.Headers["Access-Control-Allow-Origin"]);
+        }
+    }
 }

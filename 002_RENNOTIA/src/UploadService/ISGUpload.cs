@@ -23,7 +23,7 @@ namespace RENNOTIA.UploadService
              UriTemplate = "GetCapabilities", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
         SGUploadCapabilities GetCapabilities();
 
-        [OperationContract(Name = "GetCapabilitiesOptions"), WebInvoke(Method = "Options",
+        [OperationContract(Name = "GetCapabilitiesOptions"), WebInvoke(Method = "OPTIONS",
              UriTemplate = "GetCapabilities", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
         SGUploadCapabilities GetCapabilitiesOptions();
 
@@ -80,7 +80,7 @@ namespace RENNOTIA.UploadService
         List<FileData> ImportLayer(string relativePath, string layerName,
             string description, string tags, string read, string write, string fileType, long blockWidth, string dataFolderId, Stream stream);
 
-        [OperationContract(Name = "ImportLayerOptions"), WebInvoke(Method = "Options",
+        [OperationContract(Name = "ImportLayerOptions"), WebInvoke(Method = "OPTIONS",
             UriTemplate = "ImportLayer?relativePath={relativePath}&layerName={layerName}&description={description}&tags={tags}&"
             + "read={read}&write={write}&fileType={fileType}&blockWidth={blockWidth}&dataFolderId={dataFolderId}",
             ResponseFormat = WebMessageFormat.Json)]
@@ -92,7 +92,7 @@ namespace RENNOTIA.UploadService
             ResponseFormat = WebMessageFormat.Json)]
         UserPermissionsForLayer GetUserPermissionsForLayer(string layerId);
 
-        [OperationContract(Name = "GetUserPermissionsForLayerOptions"), WebInvoke(Method = "Options",
+        [OperationContract(Name = "GetUserPermissionsForLayerOptions"), WebInvoke(Method = "OPTIONS",
             UriTemplate = "GetUserPermissionsForLayer?layerId={layerId}",
             ResponseFormat = WebMessageFormat.Json)]
         UserPermissionsForLayer GetUserPermissionsForLayerOptions(string layerId);
@@ -102,7 +102,7 @@ namespace RENNOTIA.UploadService
             ResponseFormat = WebMessageFormat.Json)]
         StorageStatus GetStorageStatus();
 
-        [OperationContract(Name = "GetStorageStatusOptions"), WebInvoke(Method = "Options",
+        [OperationContract(Name = "GetStorageStatusOptions"), WebInvoke(Method = "OPTIONS",
             UriTemplate = "GetStorageStatus",
             ResponseFormat = WebMessageFormat.Json)]
         StorageStatus GetStorageStatusOptions();
