@@ -304,7 +304,7 @@ namespace DrariNor
             X509Chain chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
-            chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(1000);
+            chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromMilliseconds(1000);
             chain.ChainPolicy.VerificationTime = date;
 
             var result = chain.Build(cert);
@@ -504,7 +504,7 @@ namespace DrariNor
                 manifestStreamWriter.Write("\r\n");
                 manifestStreamWriter.Flush();
                 var hash64Sha1 = Convert.ToBase64String(digOutput.Hash);
-                if (hash64Sha1 != certSF[item.Key])
+                if (!certSF.ContainsKey(item.Key) || hash64Sha1 != certSF[item.Key])
                 {
                     return "Item " + item.Key + " failed hash check in CERT.SF";
                 }
@@ -534,6 +534,7 @@ namespace DrariNor
             using (ZipFile zip = new ZipFile(file))
             {
                 ZipEntry entry = zip["META-INF/MANIFEST.MF"];
+                if (entry == null) return "Missing manifest";
                 MemoryStream memStream = new MemoryStream();
                 entry.Extract(memStream);
                 memStream.Seek(0, SeekOrigin.Begin);
@@ -623,6 +624,7 @@ namespace DrariNor
                 if (progressValue > 100.0) progressValue = 100.0;
                 memStream = new MemoryStream();
                 infile = zip[entry];
+                if (infile == null) return "Manifest item " + entry + " failed hash check";
                 infile.Extract(memStream);
                 memStream.Seek(0, SeekOrigin.Begin);
                 var hashBytes = sha1.ComputeHash(memStream);
