@@ -59,6 +59,31 @@ public class InstallerTests
         Assert.Equal("Add-ons", Path.GetFileName(Path.GetDirectoryName(plugin)));
         Assert.Empty(Find(home, "*.SF").Concat(Find(home, "properties.xml")));
         Assert.Equal("proj", File.ReadAllText(Assert.Single(Find(Path.Combine(GdalFolder(false), "gdal_proj_data"), gdalName))));
+
+        // An extraction that fails is no success.
+        File.Delete(plugin);
+        Directory.CreateDirectory(plugin);
+        Assert.Equal(2, Install(package + " /s", home));
+    }
+
+    [Fact]
+    public void LibraryMissingBesideTheInstallerIsLoadedFromTheHostsPluginFolder()
+    {
+        var root = TestCerts.NewFolder();
+        var installer = Directory.CreateDirectory(Path.Combine(root, "installer")).FullName;
+        var plugin = Directory.CreateDirectory(Path.Combine(root, "host", "Tools", "PRIDAVOCreator", "DotNetPlugin")).FullName;
+        foreach (var file in Directory.GetFiles(Bin))
+            File.Copy(file, Path.Combine(installer, Path.GetFileName(file)));
+        File.Move(Path.Combine(installer, "DotNetZip.dll"), Path.Combine(plugin, "DotNetZip.exe"));
+        // Mono's registry: the host folder as ProDir under the HKEY_CURRENT_USER key that the installer reads.
+        var home = TestCerts.NewFolder();
+        var subKey = Regex.Match(File.ReadAllText(Path.Combine(Bin, "../../../../../003_PRIDAVOInstaller/src/PRIDAVOInstaller/Program.cs")), @"HKEY_CURRENT_USER\\\\([^""]*)").Groups[1].Value;
+        var key = Directory.CreateDirectory(Path.Combine(home, ".mono/registry/CurrentUser", subKey.ToLowerInvariant().Replace(@"\\", "/")));
+        File.WriteAllText(Path.Combine(key.FullName, "values.xml"),
+            "<values>\n<value name=\"ProDir\"\ntype=\"string\">" + Path.Combine(root, "host") + "/</value>\n</values>\n");
+
+        Assert.Equal(0, Run(Path.Combine(installer, "PRIDAVOInstaller.exe"), TestCerts.Package(Certs, null, "plugin.txt", "x") + " /s", home));
+        Assert.Single(Find(home, "plugin.txt"));
     }
 
     [Fact]

@@ -55,9 +55,15 @@ namespace PRIDAVOInstaller
             string special_gdal_proj_path = Program.Get_GDAL_Data_Path(bInstallToCommonAppData);
 
             // now extract
-            bool bRes = ExtractZIP(strTempZipPathName, strDestinationFolder, special_gdal_proj_path, silentMode);
-
-            File.Delete(strTempZipPathName);
+            bool bRes;
+            try
+            {
+                bRes = ExtractZIP(strTempZipPathName, strDestinationFolder, special_gdal_proj_path, silentMode);
+            }
+            finally
+            {
+                File.Delete(strTempZipPathName);
+            }
 
             return bRes;
         }
@@ -73,12 +79,12 @@ namespace PRIDAVOInstaller
                 var plugin_files = zip.Entries.Where(e => !e.FileName.Contains("META-INF") && !e.FileName.StartsWith(Program.GDAL_PROJ_DATA_DIR));
 
                 System.Collections.Generic.List<ZipEntry> extracted = new System.Collections.Generic.List<ZipEntry>();
+                PRIDAVOProgressBar progressBar = null;
                 try
                 {
                     int totalFilesCount = plugin_files.Count() + asset_files.Count();
                     int counter = 1;
 
-                    PRIDAVOProgressBar progressBar = null;
                     if (!silentMode)
                     {
                         progressBar = new PRIDAVOProgressBar(totalFilesCount, "");
@@ -122,10 +128,12 @@ namespace PRIDAVOInstaller
                 }
                 catch (Exception)
                 {
+                    progressBar?.Close();
                     foreach (var ze in extracted)
                     {
-                        if (File.Exists(strDestinationFolder + "\\" + ze.FileName))
-                            File.Delete(strDestinationFolder + "\\" + ze.FileName);
+                        string strFolder = ze.FileName.StartsWith(Program.GDAL_PROJ_DATA_DIR) ? special_gdal_proj_data_folder : strDestinationFolder;
+                        if (File.Exists(strFolder + "\\" + ze.FileName))
+                            File.Delete(strFolder + "\\" + ze.FileName);
                     }
                     return false;
                 }
@@ -227,10 +235,11 @@ namespace PRIDAVOInstaller
             {
                 progressBar1.Value = currentValue;
                 progressBar1.Refresh();
-                progressBar1.CreateGraphics().DrawString(currentValue.ToString() + "%",
-                    new System.Drawing.Font("Arial", (float)8.25, System.Drawing.FontStyle.Regular),
-                    System.Drawing.Brushes.Black,
-                    new System.Drawing.PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));
+                using (var graphics = progressBar1.CreateGraphics())
+                using (var font = new System.Drawing.Font("Arial", (float)8.25, System.Drawing.FontStyle.Regular))
+                    graphics.DrawString(currentValue.ToString() + "%", font,
+                        System.Drawing.Brushes.Black,
+                        new System.Drawing.PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));
                 repaintRequired = true;
             }
 

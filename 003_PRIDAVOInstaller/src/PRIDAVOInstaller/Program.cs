@@ -218,6 +218,8 @@ namespace PRIDAVOInstaller
                 if (!bSilentMode)
                     MessageBox.Show(IsTerraExplorerRunning() ? "Changes will only take effect after closing and reopening TerraExplorer" : strTitle + " has been installed.");
             }
+            else
+                return_code = 2;
 
             return return_code;
 
@@ -234,7 +236,7 @@ namespace PRIDAVOInstaller
             object oProDir;
 
             // first time TerraExplorer run, 4.2 and above the registry is changed to user setting
-            oProDir = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Skyline\\TerraExplorer Globals", "ProDir", "");
+            oProDir = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Skyline\\TerraExplorer Globals", "ProDir", null);
             if (oProDir != null)
             {
                 return (string)oProDir;
@@ -256,7 +258,7 @@ namespace PRIDAVOInstaller
                 {
                     return Assembly.LoadFrom(s);
                 }
-                s = thisPath + assemblyName.Substring(0, assemblyName.IndexOf(",")) + ".exe";
+                s = trypath + assemblyName.Substring(0, assemblyName.IndexOf(",")) + ".exe";
                 if (System.IO.File.Exists(s))
                 {
                     return Assembly.LoadFrom(s);
