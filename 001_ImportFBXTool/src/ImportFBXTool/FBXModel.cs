@@ -27,7 +27,7 @@ namespace ImportFBXTool
             Title = System.IO.Path.GetFileNameWithoutExtension(InputPath);
             if (Program.SGWorld != null)
             {
-                this.AltitudeUnits = (int)Program.SGWorld.GetOptionParam("AltitudeAndDistance") == 0 ? AltitudeUnits.Meter : AltitudeUnits.Feet;
+                this._altitudeUnits = (int)Program.SGWorld.GetOptionParam("AltitudeAndDistance") == 0 ? AltitudeUnits.Meter : AltitudeUnits.Feet;
                 if (!String.IsNullOrEmpty(Program.SGWorld.Terrain.CoordinateSystem.WellKnownText))
                     this.Projection = new _3DML.UI.Base.Projection(Program.SGWorld.Terrain.CoordinateSystem.WellKnownText);
             }

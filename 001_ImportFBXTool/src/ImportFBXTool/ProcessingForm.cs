@@ -88,6 +88,7 @@ namespace ImportFBXTool
                 splash.BeginInvoke(new Action(() =>
                 {
                     splash.showParsingBIM = false;
+                    splash.timer?.Dispose();
                     splash.Dispose();
                 }));
         }
@@ -296,7 +297,7 @@ namespace ImportFBXTool
             }
             catch (Exception ex)
             {
-                logger.Error(ex.Message);
+                creator_OnError(ex.Message);
             }
 
             if (bCanConvertToO3DML && !abortRequested)
@@ -490,6 +491,7 @@ namespace ImportFBXTool
                     catch (Exception ex)
                     {
                         Console.Error.WriteLine("Error copying temp file: " + ex.Message);
+                        errorCount++;
                     }
                 }
 

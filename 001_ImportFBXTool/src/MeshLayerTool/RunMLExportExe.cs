@@ -123,6 +123,7 @@ namespace MeshLayerTool
 
                     if (job == null || !job.AddProcess(process.Handle))
                     {
+                        process.Kill();
                         throw new Exception("Error: Unable to add process to job");
                     }
 
@@ -157,7 +158,7 @@ namespace MeshLayerTool
             try
             {
 
-                while (!process.HasExited)
+                while (!process.HasExited || !stream.EndOfStream)
                 {
                     while (!stream.EndOfStream)
                     {
