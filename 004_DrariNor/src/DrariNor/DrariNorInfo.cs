@@ -58,21 +58,21 @@ namespace DrariNor
 		{
 			// Returns the cached result, success or failure, without rechecking, so the skip flags
 			// have no effect on later calls.
-			if (IsEntireFileValid != null) return (bool)(IsEntireFileValid);
+			if (IsEntireFileValid != null) return (bool)IsEntireFileValid;
 
 			NotifyProgress?.Invoke("Verify Entire File", 0);
 
 			// The signature stage runs at most once for each instance.
 			if (HasSignature == null)
 			{
-				var segStatus = VerifyArchiveSignature(FilePath, out byte[] signatureBytes);
-				if (segStatus.Equals("Verified"))
+				var sigStatus = VerifyArchiveSignature(FilePath, out byte[] signatureBytes);
+				if (sigStatus.Equals("Verified"))
 				{
 					SignatureBytes = signatureBytes;
 
 					HasSignature = true;
 					SignatureMatchesData = true;
-					SignatureStatus = segStatus;
+					SignatureStatus = sigStatus;
 
 					HasCertificate = true;
 					// The certificate is read from the signature bytes only after the signature
@@ -85,11 +85,11 @@ namespace DrariNor
 
 					HasSignature = false;
 					SignatureMatchesData = false;
-					SignatureStatus = segStatus;
+					SignatureStatus = sigStatus;
 
 					HasCertificate = false;
 					Certificate = null;
-					EntireFileStatus = segStatus;
+					EntireFileStatus = sigStatus;
 
 					// Uses the indexer rather than Add, so an existing entry is overwritten
 					// instead of throwing.

@@ -133,9 +133,7 @@ namespace DrariNor
             string inFile = pridavoFilePath;
             string baseName = Path.GetFileNameWithoutExtension(pridavoFilePath);
             string workPath = new FileInfo(inFile).Directory.FullName;
-            string eccFile;
-
-            eccFile = Path.Combine(workPath, baseName + "_signed.zip");
+            string signedFile = Path.Combine(workPath, baseName + "_signed.zip");
 
             try
             {
@@ -147,8 +145,8 @@ namespace DrariNor
                     cspParameters.Flags = CspProviderFlags.UseExistingKey;
                     cspRsaPrivKey = new RSACryptoServiceProvider(cspParameters);
                 }
-                CreateSignedZip(signingCert, inFile, eccFile, cspRsaPrivKey, signatureDigestAlgorithm, timeStampURL, timeStampDigestAlgorithm);
-                if (!File.Exists(eccFile))
+                CreateSignedZip(signingCert, inFile, signedFile, cspRsaPrivKey, signatureDigestAlgorithm, timeStampURL, timeStampDigestAlgorithm);
+                if (!File.Exists(signedFile))
                     throw new FileNotFoundException("Signed Zip file was not created.");
                 // delete the zip file and move in this modified version of the package
                 if (File.Exists(inFile))
@@ -156,7 +154,7 @@ namespace DrariNor
                     File.Delete(inFile);
                 }
 
-                File.Move(eccFile, inFile);
+                File.Move(signedFile, inFile);
             }
 
             catch (Exception e)
@@ -181,8 +179,7 @@ namespace DrariNor
                     MemoryStream memStream = new MemoryStream();
                     entry.Extract(memStream);
                     memStream.Seek(0, SeekOrigin.Begin);
-                    var myObject = serializer.Deserialize(memStream);
-                    foreach (var nvp in (List<Property>)myObject)
+                    foreach (var nvp in (List<Property>)serializer.Deserialize(memStream))
                     {
                         dict.Add(nvp.key, nvp.value);
                     }
@@ -200,9 +197,9 @@ namespace DrariNor
                 p.value = props[propkey];
                 myProps.Add(p);
             }
-            var serializer2 = new XmlSerializer(typeof(List<Property>));
+            var serializer = new XmlSerializer(typeof(List<Property>));
             MemoryStream newMemStream = new MemoryStream();
-            serializer2.Serialize(newMemStream, myProps);
+            serializer.Serialize(newMemStream, myProps);
             var entryName = "META-INF/properties.xml";
             using (var zip = new ZipFile(file))
             {
@@ -291,8 +288,7 @@ namespace DrariNor
                     timeStampTime = default(DateTime);
                     return false;
                 }
-                var tsTime = tsTokenInfo.GenTime;
-                timeStampTime = tsTime;
+                timeStampTime = tsTokenInfo.GenTime;
                 return true;
             }
             timeStampTime = default(DateTime);
@@ -323,8 +319,7 @@ namespace DrariNor
             {
                 var cms = new SignedCms();
                 cms.Decode(signatureBytes);
-                var cert = cms.SignerInfos[0].Certificate;
-                return cert;
+                return cms.SignerInfos[0].Certificate;
             }
             catch
             {
@@ -369,7 +364,7 @@ namespace DrariNor
             binReader.BaseStream.Seek(fileLen - 6, SeekOrigin.Begin);
             short commentPos = binReader.ReadInt16();
 
-            int commentStart = (int)(fileLen - commentPos);
+            int commentStart = fileLen - commentPos;
             int sigStart = commentPos - 6;
             if (sigStart <= 0)
             {
@@ -406,11 +401,11 @@ namespace DrariNor
 
             binReader.BaseStream.Seek(0, SeekOrigin.Begin);
             int signedDataLen = commentStart - 20;
-            byte[] sigedData = new byte[signedDataLen];
-            binReader.BaseStream.Read(sigedData, 0, signedDataLen);
+            byte[] signedData = new byte[signedDataLen];
+            binReader.BaseStream.Read(signedData, 0, signedDataLen);
             binReader.Close();
 
-            ContentInfo cinfo = new ContentInfo(sigedData);
+            ContentInfo cinfo = new ContentInfo(signedData);
             SignedCms scms = new SignedCms(cinfo, true);
             scms.Decode(sigBytes);
             byte[] messageDigest = new byte[1];
@@ -429,31 +424,31 @@ namespace DrariNor
             if (alg.Contains("sha1"))
             {
                 SHA1 sha1 = new SHA1CryptoServiceProvider();
-                fileHash = sha1.ComputeHash(sigedData);
+                fileHash = sha1.ComputeHash(signedData);
             }
             else
             if (alg.Contains("sha256"))
             {
                 SHA256 sha256 = new SHA256CryptoServiceProvider();
-                fileHash = sha256.ComputeHash(sigedData);
+                fileHash = sha256.ComputeHash(signedData);
             }
             else
             if (alg.Contains("sha384"))
             {
                 SHA384 sha384 = new SHA384CryptoServiceProvider();
-                fileHash = sha384.ComputeHash(sigedData);
+                fileHash = sha384.ComputeHash(signedData);
             }
             else
             if (alg.Contains("sha512"))
             {
                 SHA512 sha512 = new SHA512CryptoServiceProvider();
-                fileHash = sha512.ComputeHash(sigedData);
+                fileHash = sha512.ComputeHash(signedData);
             }
             else
             if (alg.Contains("md5"))
             {
                 MD5 md5 = new MD5CryptoServiceProvider();
-                fileHash = md5.ComputeHash(sigedData);
+                fileHash = md5.ComputeHash(signedData);
             }
             else
             {
