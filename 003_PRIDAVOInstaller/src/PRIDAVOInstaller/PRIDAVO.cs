@@ -230,13 +230,13 @@ namespace PRIDAVOInstaller
                 repaintRequired = true;
             }
 
-            int currentValue = (int)((double)counter / (double)_maxValue * 100.0);
+            int currentValue = (int)((double)counter / _maxValue * 100.0);
             if (currentValue != progressBar1.Value)
             {
                 progressBar1.Value = currentValue;
                 progressBar1.Refresh();
                 using (var graphics = progressBar1.CreateGraphics())
-                using (var font = new System.Drawing.Font("Arial", (float)8.25, System.Drawing.FontStyle.Regular))
+                using (var font = new System.Drawing.Font("Arial", 8.25f, System.Drawing.FontStyle.Regular))
                     graphics.DrawString(currentValue.ToString() + "%", font,
                         System.Drawing.Brushes.Black,
                         new System.Drawing.PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));

@@ -138,11 +138,11 @@ namespace PRIDAVOInstaller
                     standardProgressBar.UpdateProgressBar(prog, msg);
                 };
 
-                bool bFullVerify = false;
+                bool bSkipPackageCheck = false;
                 bool bQuickVerify = false;
 
                 DrariNorInfo check = new DrariNorInfo(strPathName, standardNotifyProgress);
-                check.VerifyEntireFile(bFullVerify, bQuickVerify);
+                check.VerifyEntireFile(bSkipPackageCheck, bQuickVerify);
 
                 bool entireFileValid = check.IsEntireFileValid ?? false;
                 bool hasSignature = check.HasSignature ?? false;
@@ -159,7 +159,7 @@ namespace PRIDAVOInstaller
                 } else 
                 {
 
-                    strDescription += "Package integrity: " + (bFullVerify ? "Skipped" : check.PackageStatus ?? "Unknown") + "\n\n";
+                    strDescription += "Package integrity: " + (bSkipPackageCheck ? "Skipped" : check.PackageStatus ?? "Unknown") + "\n\n";
 
                     strDescription += "Signature status: ";
                     if (!signatureMatchesData)
@@ -198,11 +198,11 @@ namespace PRIDAVOInstaller
             {
                 if (bRequireValidSignature)
                 {
-                    bool bFullVerify = false;
+                    bool bSkipPackageCheck = false;
                     bool bQuickVerify = false;
 
-                    DrariNorInfo check2 = new DrariNorInfo(strPathName, null);
-                    if (!check2.VerifyEntireFile(bFullVerify, bQuickVerify))
+                    DrariNorInfo check = new DrariNorInfo(strPathName, null);
+                    if (!check.VerifyEntireFile(bSkipPackageCheck, bQuickVerify))
                         return 3;
                 }
                 else if (bRequireSignature)

@@ -10,8 +10,8 @@ namespace PRIDAVOInstallerPassthrough
         static void Main(string[] args)
         {
             const string TERRAEXPLORER_EXE = "TerraExplorer.exe";
-            const string TEZINSTALLER_PATH = @"Tools\PRIDAVOCreator\DotNetPlugin\PRIDAVOInstaller.exe";
-            const string TEZINSTALLERCOMPAT_PATH = @"Tools\PRIDAVOCreator\DotNetPlugin\PRIDAVOInstallerCompat\PRIDAVOInstaller.exe";
+            const string PRIDAVOINSTALLER_PATH = @"Tools\PRIDAVOCreator\DotNetPlugin\PRIDAVOInstaller.exe";
+            const string PRIDAVOINSTALLERCOMPAT_PATH = @"Tools\PRIDAVOCreator\DotNetPlugin\PRIDAVOInstallerCompat\PRIDAVOInstaller.exe";
 
             // directory of this executable, used as the base for launching
             var TerraExplorerDir = Path.GetDirectoryName(
@@ -24,8 +24,8 @@ namespace PRIDAVOInstallerPassthrough
             }
 
             // build full path to target executables
-            string PRIDAVOInstallerPath = Path.Combine(TerraExplorerDir, TEZINSTALLER_PATH);
-            string PRIDAVOInstallerCompatPath = Path.Combine(TerraExplorerDir, TEZINSTALLERCOMPAT_PATH);
+            string PRIDAVOInstallerPath = Path.Combine(TerraExplorerDir, PRIDAVOINSTALLER_PATH);
+            string PRIDAVOInstallerCompatPath = Path.Combine(TerraExplorerDir, PRIDAVOINSTALLERCOMPAT_PATH);
 
 
             bool useNew = false;
