@@ -233,12 +233,10 @@ namespace ImportFBXTool
             currentCreator.OnWarning += creator_OnWarning;
             currentCreator.OnFinished += creator_OnFinished;
 
-            double[] x = {model.X.GetValueOrDefault()};
-            double[] y = {model.Y.GetValueOrDefault()};
             string wkt = model.Projection == null ? null : model.Projection.WKT;
 
-            currentCreator.AddBIMDataSource(model.Title, model.InputPath, wkt, x[0], 
-                y[0], model.Altitude, model.Scale, null,
+            currentCreator.AddBIMDataSource(model.Title, model.InputPath, wkt, model.X.GetValueOrDefault(),
+                model.Y.GetValueOrDefault(), model.Altitude, model.Scale, null,
                                             (model.AltitudeUnits == AltitudeUnits.Meter
                                                  ? AltitudeUnitTypeCode.Meter
                                                  : AltitudeUnitTypeCode.Foot), model.PalettePath);
@@ -416,12 +414,10 @@ namespace ImportFBXTool
                 Exception creationException = null;
                 creator.OnFinished += delegate { creationFinished = true; };
 
-                double[] x = { model.X.GetValueOrDefault() };
-                double[] y = { model.Y.GetValueOrDefault() };
                 string wkt = model.Projection == null ? null : model.Projection.WKT;
 
-                creator.AddBIMDataSource(model.Title, model.InputPath, wkt, x[0],
-                    y[0], model.Altitude, model.Scale, null,
+                creator.AddBIMDataSource(model.Title, model.InputPath, wkt, model.X.GetValueOrDefault(),
+                    model.Y.GetValueOrDefault(), model.Altitude, model.Scale, null,
                                                 (model.AltitudeUnits == AltitudeUnits.Meter
                                                      ? AltitudeUnitTypeCode.Meter
                                                      : AltitudeUnitTypeCode.Foot), model.PalettePath);

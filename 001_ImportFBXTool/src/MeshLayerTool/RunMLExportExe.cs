@@ -90,18 +90,12 @@ namespace MeshLayerTool
                 process.EnableRaisingEvents = true;
                 process.Exited += (sender, e) =>
                 {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        if (OnCompleted != null)
-                            OnCompleted(new RunMLExportResult()
-                            {
-                                ExitCode = process.ExitCode,
-                                IsSuccess = process.ExitCode == 0,
-                            });
-                    }
+                    if (OnCompleted != null)
+                        OnCompleted(new RunMLExportResult()
+                        {
+                            ExitCode = process.ExitCode,
+                            IsSuccess = process.ExitCode == 0,
+                        });
                 };
 
                 try
@@ -201,8 +195,7 @@ namespace MeshLayerTool
                                 inEvent = false;
                                 if (OnMessageEvent != null)
                                 {
-                                    string tmpMessage = sbMessage.ToString();
-                                    OnMessageEvent(tmpMessage);
+                                    OnMessageEvent(sbMessage.ToString());
                                     sbMessage.Clear();
                                 }
                             }
@@ -224,8 +217,7 @@ namespace MeshLayerTool
                                 inEvent = false;
                                 if (OnMessageEvent != null)
                                 {
-                                    string tmpMessage = sbMessage.ToString();
-                                    OnMessageEvent(tmpMessage);
+                                    OnMessageEvent(sbMessage.ToString());
                                     sbMessage.Clear();
                                 }
                             }
