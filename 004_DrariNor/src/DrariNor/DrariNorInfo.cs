@@ -23,9 +23,9 @@ namespace DrariNor
 		/// <summary>
 		/// Stays null until a status is recorded, and is true only for the exact text "Verified".
 		/// </summary>
-		public bool? IsEntireFileValid => EntireFileStatus?.Equals("Verified");
+		public bool? IsEntireFileValid => EntireFileStatus?.Equals(VerifiedStatus);
 		public string EntireFileStatus = null;
-		public bool? IsPackageUnmodified => PackageStatus?.Equals("Verified");
+		public bool? IsPackageUnmodified => PackageStatus?.Equals(VerifiedStatus);
 		public string PackageStatus = null;
 
 		public string FilePath;
@@ -66,7 +66,7 @@ namespace DrariNor
 			if (HasSignature == null)
 			{
 				var sigStatus = VerifyArchiveSignature(FilePath, out byte[] signatureBytes);
-				if (sigStatus.Equals("Verified"))
+				if (sigStatus.Equals(VerifiedStatus))
 				{
 					SignatureBytes = signatureBytes;
 
@@ -105,7 +105,7 @@ namespace DrariNor
 			if (IsPackageUnmodified == null && !skipPackageCheck)
 			{
 				PackageStatus = VerifySignedZip(FilePath, NotifyProgress);
-				if (!PackageStatus.Equals("Verified"))
+				if (!PackageStatus.Equals(VerifiedStatus))
 				{
 					EntireFileStatus = PackageStatus;
 					return false;
@@ -118,7 +118,7 @@ namespace DrariNor
 			if (IsCertificateTrusted == null && !skipCertificateValidation)
 			{
 				var csStatus = ValidateCertificateChain();
-				if (csStatus.Equals("Verified"))
+				if (csStatus.Equals(VerifiedStatus))
 				{
 					IsCertificateTrusted = true;
 					SignatureStatus = csStatus;
@@ -134,7 +134,7 @@ namespace DrariNor
 
 			NotifyProgress?.Invoke("Verify Entire File", 100);
 
-			EntireFileStatus = "Verified";
+			EntireFileStatus = VerifiedStatus;
 			return true;
 		}
 
@@ -182,10 +182,10 @@ namespace DrariNor
 
 			NotifyProgress?.Invoke("Validate Certificate", 100);
 
-			if (verifyStatus.Equals("Verified"))
+			if (verifyStatus.Equals(VerifiedStatus))
 			{
 				SignatureProperties.Add("Verify Status", true.ToString());
-				return "Verified";
+				return VerifiedStatus;
 			}
 			else
 			{
